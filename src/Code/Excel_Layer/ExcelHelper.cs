@@ -1679,9 +1679,9 @@ namespace ElveRel.Code.Excel_Layer
         }
 
         /// <summary>
-        /// Writes to the same cell that GetSetting reads for the same key when the address line is
-        /// present; there is no 4-row shift here. Types other than string and bool are not written
-        /// at all.
+        /// Writes to the same cell that GetSetting reads for the same key, with the same 4-row
+        /// shift when the address line is missing. Types other than string and bool are not
+        /// written at all.
         /// </summary>
         protected void SetSetting<T>(Worksheet sheet, ExcelHelper.SettingKey key, T value)
         {
@@ -1691,6 +1691,11 @@ namespace ElveRel.Code.Excel_Layer
             {
                 expectedRow = 37;
                 expectedColumn = 4;
+            }
+
+            if (!SettingsHaveHttpHeader(sheet))
+            {
+                expectedRow -= 4;
             }
 
             //find setting
