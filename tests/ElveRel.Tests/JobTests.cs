@@ -23,12 +23,10 @@ namespace ElveRel.Tests
             _server = server;
         }
 
-        private string Upload(object[,] values, params string[] codes)
+        private void Upload(object[,] values, params string[] codes)
         {
-            string path = Books.Create(codes, values);
-            BaseResult result = new Session(path).Run(CurrentTaskType.PalletLoader, new Session(path).FileArgs(_server.Config()));
-            Assert.True(result.Succeeded);
-            return path;
+            Session session = new Session(Books.Create(codes, values));
+            Assert.True(session.Run(CurrentTaskType.PalletLoader, session.FileArgs(_server.Config())).Succeeded);
         }
 
         private string StoredValue(string unitId)
