@@ -105,8 +105,9 @@ namespace ElveRel.Forms
                 }
 
                 // While the job runs, closing aborts it and stays open; the form then closes from
-                // the Completed handler once the job reports Aborted. Retry is the background
-                // switch button's DialogResult, so that path closes without aborting.
+                // the Completed handler once the job reports Aborted. Retry marks a switch to the
+                // background, by the button or the accepted offer, so that path closes without
+                // aborting.
                 if (_jobWrapper.IsBusy && DialogResult != DialogResult.Retry)
                 {
                     _jobWrapper.AbortUpload();
@@ -182,10 +183,12 @@ namespace ElveRel.Forms
             {
                 FormConfirm formConfirm = new FormConfirm();
                 // Short-circuit: the save dialog is shown only after the confirmation returns OK,
-                // and the form closes only if the switch went through.
+                // and the form closes only if the switch went through, with the button's Retry so
+                // that closing does not abort the job.
                 if ((formConfirm.ShowDialog() == DialogResult.OK) &&
                     SwitchToBackground())
                 {
+                    DialogResult = DialogResult.Retry;
                     Close();
                 }
             }

@@ -2,9 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using ClosedXML.Excel;
 using ElveRel.Code.Common_Layer;
+using ElveRel.Code.Core_Layer;
 using ElveRel.Code.WebService_Layer;
+using ElveRel.Forms;
 using Xunit;
 
 namespace ElveRel.Tests
@@ -164,7 +167,40 @@ namespace ElveRel.Tests
         }
 
         [Fact]
-        public void Background_OffersTheSwitchOnceAndCopiesIntoTheChosenFile()
+        public void Background_AcceptedOfferLetsTheJobGoOnBehindTheBackgroundWindow()
+        {
+            string[] codes = Enumerable.Range(1, 400).Select(i => _code + i).ToArray();
+            object[,] values = new object[400, 1];
+            values[399, 0] = 6;
+            Session session = new Session(Books.Create(codes, values));
+            PluginController controller = new PluginController();
+            controller.OnInitialize(session.App);
+            Config config = _server.Config();
+            config.SwitchToBackgroundInterval = 0;
+            controller.Data.SaveConfig(config);
+            BaseResult result = null;
+            controller.Data.JobWrapper.Completed += (t, r) => result = r;
+
+            // The background window is owned by Excel's, as the host gives it.
+            using (Form excelWindow = new Form())
+            using (DialogAnswers answers = new DialogAnswers(f => f is FormUpload ? (DialogResult?)null : DialogResult.OK))
+            {
+                session.App.Hwnd = excelWindow.Handle.ToInt32();
+                controller.StartUpload(CurrentTaskType.PalletLoader);
+                Assert.Single(Application.OpenForms.OfType<FormUpload>(), f => !f.Modal);
+                // The job's events reach the controller through this thread's message loop.
+                Assert.True(SpinWait.SpinUntil(() => { Application.DoEvents(); return result != null; }, 30000));
+
+                Assert.Equal(new[] { nameof(FormConfirm) }, answers.Seen.Select(s => s.Split(':')[0]));
+            }
+            Assert.True(result.Succeeded);
+            Assert.False(result.Aborted);
+            Assert.Equal("6", StoredValue(_code + "400B1_1"));
+            Assert.Empty(Application.OpenForms.OfType<FormUpload>());
+        }
+
+        [Fact]
+        public void Background_CopiesIntoTheChosenFile()
         {
             Upload(new object[,] { { 9 } }, _code);
             string target = Books.Create(Enumerable.Range(0, 200).Select(i => _code + (i == 0 ? "" : "x" + i)).ToArray(), new object[200, 1]);
@@ -172,17 +208,11 @@ namespace ElveRel.Tests
             Session session = new Session(target);
             Config config = _server.Config();
             config.SwitchToBackgroundInterval = 0;
-            int offers = 0;
-            session.Jobs.BackgroundIntervalExpired += (s, e) =>
-            {
-                Interlocked.Increment(ref offers);
-                session.Jobs.SwitchToBackground(output);
-            };
+            session.Jobs.BackgroundIntervalExpired += (s, e) => session.Jobs.SwitchToBackground(output);
 
             FileUploadResult result = (FileUploadResult)session.Run(CurrentTaskType.PalletFiller, session.FileArgs(config));
 
             Assert.True(result.Succeeded);
-            Assert.Equal(1, offers);
             Assert.Equal(output, result.OutputFilePath);
             Assert.Equal(9d, Convert.ToDouble(Books.Value(output, "PALLETS", 5, 3)));
             Assert.Null(session.Cell("PALLETS", 5, 3));
