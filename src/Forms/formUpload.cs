@@ -181,15 +181,17 @@ namespace ElveRel.Forms
         {
             try
             {
-                FormConfirm formConfirm = new FormConfirm();
-                // Short-circuit: the save dialog is shown only after the confirmation returns OK,
-                // and the form closes only if the switch went through, with the button's Retry so
-                // that closing does not abort the job.
-                if ((formConfirm.ShowDialog() == DialogResult.OK) &&
-                    SwitchToBackground())
+                using (FormConfirm formConfirm = new FormConfirm())
                 {
-                    DialogResult = DialogResult.Retry;
-                    Close();
+                    // Short-circuit: the save dialog is shown only after the confirmation returns
+                    // OK, and the form closes only if the switch went through, with the button's
+                    // Retry so that closing does not abort the job.
+                    if ((formConfirm.ShowDialog() == DialogResult.OK) &&
+                        SwitchToBackground())
+                    {
+                        DialogResult = DialogResult.Retry;
+                        Close();
+                    }
                 }
             }
             catch (Exception ex)
@@ -307,16 +309,17 @@ namespace ElveRel.Forms
                 // cancels, so it stays set only when the switch actually happens.
                 bool oldIsBackgroundEventInvoked = _jobWrapper.IsBackgroundEventInvoked;
                 _jobWrapper.IsBackgroundEventInvoked = true;
-                SaveFileDialog saveFileDialog = new SaveFileDialog
+                using (SaveFileDialog saveFileDialog = new SaveFileDialog
                 {
                     Filter = "Microsoft Excel files|*.xlsx|All files|*.*",
                     FileName = initialPath
-                };
-
-                if (saveFileDialog.ShowDialog() == DialogResult.OK)
+                })
                 {
-                    _jobWrapper.SwitchToBackground(saveFileDialog.FileName);
-                    return true;
+                    if (saveFileDialog.ShowDialog() == DialogResult.OK)
+                    {
+                        _jobWrapper.SwitchToBackground(saveFileDialog.FileName);
+                        return true;
+                    }
                 }
                 
                 _jobWrapper.IsBackgroundEventInvoked = oldIsBackgroundEventInvoked;
@@ -358,7 +361,7 @@ namespace ElveRel.Forms
             progressOverall.Value = _jobWrapper.CurrentOverallProgress;
             // With the background button hidden, the detail bar grows over its width plus the gap
             // up to the cancel button.
-            progressDetail.Width += btnSwitchToBackground.Width + (btnSwitchToBackground.Right - btnCancel.Left);
+            progressDetail.Width += btnSwitchToBackground.Width + (btnCancel.Left - btnSwitchToBackground.Right);
             // The detail bar is filled from the overall progress, as the job exposes no separate
             // detail value here.
             progressDetail.Value = _jobWrapper.CurrentOverallProgress;
@@ -368,8 +371,11 @@ namespace ElveRel.Forms
                 gridLog.Rows.Add(new object[] {message});
             }
 
-            // Scrolls to the last replayed message.
-            gridLog.FirstDisplayedScrollingRowIndex = gridLog.RowCount - 1;
+            // Scrolls to the last replayed message, if the job has logged any yet.
+            if (gridLog.RowCount > 0)
+            {
+                gridLog.FirstDisplayedScrollingRowIndex = gridLog.RowCount - 1;
+            }
             gridLog.ClearSelection();
         }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using ElveRel.Code.Common_Layer;
+using ElveRel.Code.UI_Layer.Controls;
 using ElveRel.Code.UI_Layer.Data;
 using ElveRel.Code.WebService_Layer;
 using ElveRel.Forms;
@@ -69,8 +70,39 @@ namespace ElveRel.Tests
             Assert.Equal(new KeyValuePair<string, string>(_code + "B1_2", null), Select("D5").Single());
             Assert.Null(Select("C9"));
 
+            ((Excel.Range)((Excel.Worksheet)_session.Book.Worksheets["SETTINGS"]).Cells[10, 3]).Value2 = null;
+            Assert.Null(Select("C5"));
             ((Excel.Range)((Excel.Worksheet)_session.Book.Worksheets["SETTINGS"]).Cells[6, 3]).Value2 = null;
             Assert.Null(Select("C5"));
+        }
+
+        [Fact]
+        public void UnitIds_ComeFromTheSettingsWithoutTheAddressLine()
+        {
+            Session session = new Session(Books.Create(new[] { _code }, new object[,] { { 1, 2 } }, addressLine: false));
+            ((Excel.Worksheet)session.Book.Worksheets["PALLETS"]).get_Range("D5").Select();
+
+            Assert.Equal(new KeyValuePair<string, string>(_code + "B1_2", "2"), session.Excel.GetUnitIdsFromSelection().Single());
+        }
+
+        [Fact]
+        public void Owner_WithoutAnImageIsShownAndAnImageCanBeCleared()
+        {
+            Assert.Empty(new Utente { Nome = "nobody" }.Image);
+
+            DataGridViewTextAndPictureColumn column = new DataGridViewTextAndPictureColumn { Image = new Bitmap(16, 16) };
+            using (CustomDataGridView grid = new CustomDataGridView())
+            {
+                grid.Columns.Add(column);
+                grid.Rows.Add("mario");
+                DataGridViewTextAndPictureCell cell = (DataGridViewTextAndPictureCell)grid.Rows[0].Cells[0];
+                cell.Image = new Bitmap(16, 16);
+
+                cell.Image = null;
+                column.Image = null;
+
+                Assert.Null(cell.Image);
+            }
         }
 
         [Fact]

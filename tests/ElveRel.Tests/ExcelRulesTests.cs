@@ -62,7 +62,15 @@ namespace ElveRel.Tests
             Assert.Equal("Wrong worksheet password, check the add-on settings.", wrong.Message);
             Assert.True(unprotected);
             Assert.True(pallets.ProtectContents);
-            Assert.False(new WorksheetProtection("", (Excel.Worksheet)session.Book.Worksheets["SETTINGS"]).WasPasswordProtected);
+            Assert.False(new WorksheetProtection("", Settings(session)).WasPasswordProtected);
+
+            // A sheet protected without a password gets its protection back too.
+            Settings(session).Protect();
+            WorksheetProtection noPassword = new WorksheetProtection("right", Settings(session));
+            noPassword.Unprotect();
+            ((Excel.Range)Settings(session).Cells[40, 3]).Value2 = "edited";
+            noPassword.Protect();
+            Assert.True(Settings(session).ProtectContents);
         }
 
         [Fact]

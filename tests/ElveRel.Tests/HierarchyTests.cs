@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using ClosedXML.Excel;
 using ElveRel.Code.Common_Layer;
 using ElveRel.Code.WebService_Layer;
 using Xunit;
@@ -20,6 +21,12 @@ namespace ElveRel.Tests
             _server = server;
             string[] codes = { _root, _root + "a", _root + "b" };
             string path = Books.Create(codes, new object[,] { { 1 }, { 2 }, { 3 } });
+            // An empty sheet: it has no cells for a copy cell by cell.
+            using (XLWorkbook book = new XLWorkbook(path))
+            {
+                book.Worksheets.Add("NOTES", 2);
+                book.Save();
+            }
             Session source = new Session(path);
             Assert.True(source.Run(CurrentTaskType.PalletLoader, source.FileArgs(server.Config())).Succeeded);
             Assert.True(source.Run(CurrentTaskType.HierarchyLoad, source.FileArgs(server.Config())).Succeeded);
@@ -50,16 +57,20 @@ namespace ElveRel.Tests
             Assert.Equal(includeValues ? (object)3d : null, session.Cell("PALLETS", 7, 3));
         }
 
-        [Fact]
-        public void HierarchyDownload_OnANewWorkbook_BringsTheRootWorkbookInPlaceOfItsSheets()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void HierarchyDownload_OnANewWorkbook_BringsTheRootWorkbookInPlaceOfItsSheets(bool cellByCell)
         {
             Session session = new Session();
+            Config config = _server.Config();
+            config.CopyCellByCell = cellByCell;
 
-            BaseResult result = session.Run(CurrentTaskType.HierarchyExport, session.FileArgs(_server.Config(), _root, true));
+            BaseResult result = session.Run(CurrentTaskType.HierarchyExport, session.FileArgs(config, _root, true));
 
             Assert.True(result.Succeeded);
             string[] sheets = session.Book.Worksheets.Cast<Excel.Worksheet>().Select(s => s.Name).ToArray();
-            Assert.Equal(new[] { "PALLETS", "SETTINGS" }, sheets);
+            Assert.Equal(new[] { "PALLETS", "NOTES", "SETTINGS" }, sheets);
             Assert.Equal(_root + "b", session.Cell("PALLETS", 7, 1));
             Assert.Equal(2d, session.Cell("PALLETS", 6, 3));
         }

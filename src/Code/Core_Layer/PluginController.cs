@@ -24,6 +24,7 @@ namespace ElveRel.Code.Core_Layer
 		protected PluginView _view;
 		protected LocalizationManager _localizationManager;
 		protected FormUpload _formUpload;
+		protected NativeWindow _excelWindow;
 		#endregion
 
         #region Public properties
@@ -69,6 +70,7 @@ namespace ElveRel.Code.Core_Layer
 						NativeWindow nativeWindow = new NativeWindow();
 						nativeWindow.AssignHandle(new IntPtr(_data.Excel.ExcelApp.Hwnd));
 						frm.ShowDialog(nativeWindow);
+						nativeWindow.ReleaseHandle();
 					}
 				}
 			}
@@ -305,7 +307,9 @@ namespace ElveRel.Code.Core_Layer
 						nativeWindow.AssignHandle(new IntPtr(_data.Excel.ExcelApp.Hwnd));
 
 						// The modeless form is kept in _formUpload so that a later
-						// BeforeValuesCopying or Completed event can close and dispose it.
+						// BeforeValuesCopying or Completed event can close and dispose it, and
+						// release the hook on Excel's window that owns it.
+						_excelWindow = nativeWindow;
 						_formUpload = new FormUpload(FormUploadMode.Background, currentTaskType, args, _data.JobWrapper);
 						_formUpload.Show(nativeWindow);
 					}
@@ -335,10 +339,12 @@ namespace ElveRel.Code.Core_Layer
 			{
 				// Config returns a clone, so edits in the form only take effect through
 				// SaveConfig.
-				FormSettings frm = new FormSettings(_data.Config, _data.VersionString);
-				if (frm.ShowDialog() == DialogResult.OK)
+				using (FormSettings frm = new FormSettings(_data.Config, _data.VersionString))
 				{
-					_data.SaveConfig(frm.Config);
+					if (frm.ShowDialog() == DialogResult.OK)
+					{
+						_data.SaveConfig(frm.Config);
+					}
 				}
 			}
 			finally
@@ -404,6 +410,8 @@ namespace ElveRel.Code.Core_Layer
 				_formUpload.Close();
 				_formUpload.Dispose();
 				_formUpload = null;
+				_excelWindow.ReleaseHandle();
+				_excelWindow = null;
 			}
 		}
 

@@ -118,7 +118,7 @@ namespace ElveRel.Code.Excel_Layer
                 string extension = string.Empty;
 
                 string filePath = GetActiveWorkbookPath();
-                if (filePath != string.Empty)
+                if (!string.IsNullOrEmpty(filePath))
                 {
                     extension = Path.GetExtension(filePath);
                 }
@@ -578,7 +578,7 @@ namespace ElveRel.Code.Excel_Layer
                 var linkSources = targetBook.LinkSources(XlLinkType.xlLinkTypeExcelLinks) as Array;
                 if (linkSources != null)
                 {
-                    if (Array.BinarySearch(linkSources, sourceBook.FullName) >= 0)
+                    if (Array.IndexOf(linkSources, sourceBook.FullName) >= 0)
                     {
                         targetBook.ChangeLink(sourceBook.FullName, targetBook.FullName, XlLinkType.xlLinkTypeExcelLinks);
                     }
@@ -793,8 +793,8 @@ namespace ElveRel.Code.Excel_Layer
             /// Builds one pair per selected cell. The key is product code + batch + "_" + load
             /// unit, for example "P12" + "B7" + "_" + "3" gives "P12B7_3". The value is the cell
             /// text, or null for an empty cell. Codes come from the first sheet. Returns null when
-            /// the code column or load-unit row setting is missing, or when any of the three parts
-            /// is empty for a selected cell.
+            /// the code column, batch row or load-unit row setting is missing, or when any of the
+            /// three parts is empty for a selected cell.
             /// </summary>
             public List<KeyValuePair<string, string>> GetUnitIdsFromSelection()
             {
@@ -822,21 +822,22 @@ namespace ElveRel.Code.Excel_Layer
                 {
                     if (sheet.Name.ToUpper() == "SETTINGS")
                     {
-                        // Fixed cells C6, C10 and C12 are read directly here, with no check for
-                        // the address-line layout that GetSetting applies.
-                        Range productCodeRange = sheet.Cells[6, 3] as Range;
+                        // Cells C6, C10 and C12 are read directly here, 4 rows higher without the
+                        // address line, as GetSetting reads them.
+                        int shift = SettingsHaveHttpHeader(sheet) ? 0 : 4;
+                        Range productCodeRange = sheet.Cells[6 - shift, 3] as Range;
                         if (productCodeRange.Value2 != null)
                         {
                             productCodeColumn = productCodeRange.Value2.ToString();
                         }
 
-                        Range productBatchRange = sheet.Cells[10, 3] as Range;
+                        Range productBatchRange = sheet.Cells[10 - shift, 3] as Range;
                         if (productBatchRange.Value2 != null)
                         {
                             productBatchRow = productBatchRange.Value2.ToString();
                         }
 
-                        Range productLoadUnitRange = sheet.Cells[12, 3] as Range;
+                        Range productLoadUnitRange = sheet.Cells[12 - shift, 3] as Range;
                         if (productLoadUnitRange.Value2 != null)
                         {
                             productLoadUnitRow = productLoadUnitRange.Value2.ToString();
@@ -844,7 +845,7 @@ namespace ElveRel.Code.Excel_Layer
                     }
                 }
 
-                if (string.IsNullOrEmpty(productCodeColumn) || string.IsNullOrEmpty(productLoadUnitRow))
+                if (string.IsNullOrEmpty(productCodeColumn) || string.IsNullOrEmpty(productBatchRow) || string.IsNullOrEmpty(productLoadUnitRow))
                 {
                     return null;
                 }
@@ -1000,21 +1001,34 @@ namespace ElveRel.Code.Excel_Layer
 
 
                         // Only constants are read. SpecialCells throws when a sheet has none, and
-                        // the outer catch in CopyValuesToWorkbook then ends the whole copy.
-                        foreach (Range cell in sourceWorksheet.UsedRange.SpecialCells(XlCellType.xlCellTypeConstants, Type.Missing))
+                        // such a sheet has nothing to copy.
+                        Range constants;
+                        try
                         {
-                            if (_abort)
-                            {
-                                return;
-                            }
+                            constants = sourceWorksheet.UsedRange.SpecialCells(XlCellType.xlCellTypeConstants, Type.Missing);
+                        }
+                        catch
+                        {
+                            constants = null;
+                        }
 
-                            int row = cell.Row;
-                            int column = cell.Column;
-
-                            //don't update cells with formulas in the source workbook
-                            if (!IsFormulaCell(listCellsWithFormula, targetWorksheet.Index, row, column))
+                        if (constants != null)
+                        {
+                            foreach (Range cell in constants)
                             {
-                                (targetCells[row, column] as Range).Value2 = cell.Value2;
+                                if (_abort)
+                                {
+                                    return;
+                                }
+
+                                int row = cell.Row;
+                                int column = cell.Column;
+
+                                //don't update cells with formulas in the source workbook
+                                if (!IsFormulaCell(listCellsWithFormula, targetWorksheet.Index, row, column))
+                                {
+                                    (targetCells[row, column] as Range).Value2 = cell.Value2;
+                                }
                             }
                         }
 

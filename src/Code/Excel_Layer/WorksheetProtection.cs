@@ -38,9 +38,10 @@ namespace ElveRel.Code.Excel_Layer
                     }
                     else
                     {
-                        // This probe removes protection from a sheet protected without a password.
+                        // This probe removes protection from a sheet protected without a password,
+                        // so such a sheet still counts as protected and Protect puts it back.
                         _sheet.Unprotect(string.Empty);
-                        return false;
+                        return _protection.ProtectContents || _protection.ProtectDrawingObjects || _protection.ProtectScenarios;
                     }
                 }
                 catch (Exception)

@@ -25,9 +25,9 @@ namespace ElveRel.Code.WebService_Layer
             get
             {
                 // Keeps only the part after the first comma of the data URL, e.g.
-                // "data:image/png;base64,AAAA" gives "AAAA"; a null ImageDataUrl throws, and a
-                // non-matching one gives an empty array.
-                return Convert.FromBase64String(Regex.Match(this.ImageDataUrl, "data:image/(?<type>.+?),(?<data>.+)").Groups["data"].Value);
+                // "data:image/png;base64,AAAA" gives "AAAA"; a null or non-matching ImageDataUrl
+                // gives an empty array.
+                return Convert.FromBase64String(Regex.Match(this.ImageDataUrl ?? string.Empty, "data:image/(?<type>.+?),(?<data>.+)").Groups["data"].Value);
             }
         }
     }

@@ -23,15 +23,15 @@ namespace ElveRel.Code.UI_Layer.Controls
                 if (Image != value)
                 {
                     this.imageValue = value;
-                    // A null value throws here, since Size is read without a check.
-                    imageSize = value.Size;
+                    // A null value clears the image and its padding.
+                    imageSize = value?.Size ?? Size.Empty;
 
                     if (InheritedStyle != null)
                     {
                         var inheritsPad = InheritedStyle.Padding;
-                        // Left padding equal to the image width keeps the text from drawing under
-                        // the image; other sides keep the inherited padding.
-                        DefaultCellStyle.Padding = new Padding(imageSize.Width, inheritsPad.Top, inheritsPad.Right, inheritsPad.Bottom);
+                        // Right padding equal to the image width keeps the text from drawing under
+                        // the right-aligned image; other sides keep the inherited padding.
+                        DefaultCellStyle.Padding = new Padding(inheritsPad.Left, inheritsPad.Top, imageSize.Width, inheritsPad.Bottom);
                     }
                 }
             }
@@ -92,9 +92,9 @@ namespace ElveRel.Code.UI_Layer.Controls
                 if (imageValue != value)
                 {
                     imageValue = value;
-                    imageSize = value.Size;
+                    imageSize = value?.Size ?? Size.Empty;
                     var inheritsPad = InheritedStyle.Padding;
-                    Style.Padding = new Padding(imageSize.Width, inheritsPad.Top, inheritsPad.Right, inheritsPad.Bottom);
+                    Style.Padding = new Padding(inheritsPad.Left, inheritsPad.Top, imageSize.Width, inheritsPad.Bottom);
                 }
             }
         }
