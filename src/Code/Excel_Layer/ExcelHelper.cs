@@ -18,7 +18,7 @@ namespace ElveRel.Code.Excel_Layer
             /// copy loop polls this flag.
             /// </summary>
             protected volatile bool _abort;
-            protected ElveRel.Code.Common_Layer.LocalizationManager _localizationManager;
+            protected LocalizationManager _localizationManager;
             protected Excel.Application _objExcelApp;
             public delegate void ReportProgressDelegate(int current, int total);
 
@@ -26,7 +26,7 @@ namespace ElveRel.Code.Excel_Layer
 
         #region constructor
 
-            public ExcelHelper(Excel.Application objExcelApp, ElveRel.Code.Common_Layer.LocalizationManager localizationManager)
+            public ExcelHelper(Excel.Application objExcelApp, LocalizationManager localizationManager)
             {
                 _objExcelApp = objExcelApp;
                 _localizationManager = localizationManager;
@@ -379,20 +379,20 @@ namespace ElveRel.Code.Excel_Layer
                                 dlPalletValue.Value2 = ((bool)includeValues).ToString().ToLower();
 
 
-                                Range kbUrlCol = worksheet.Cells[26, 1] as Range;
-                                Range kbUrlText = worksheet.Cells[26, 2] as Range;
-                                if (kbUrlCol.Value2 == null)
+                                Range langForAllCol = worksheet.Cells[26, 1] as Range;
+                                Range langForAllText = worksheet.Cells[26, 2] as Range;
+                                if (langForAllCol.Value2 == null)
                                 {
-                                    kbUrlCol.Value2 = "LangForAll";
-                                    kbUrlText.Value2 = "Language for all pallet";
+                                    langForAllCol.Value2 = "LangForAll";
+                                    langForAllText.Value2 = "Language for all pallet";
                                 }
 
-                                Range ligTplLang = worksheet.Cells[27, 1] as Range;
-                                Range ligTplLangTxt = worksheet.Cells[27, 2] as Range;
-                                if (ligTplLang.Value2 == null)
+                                Range langRowCol = worksheet.Cells[27, 1] as Range;
+                                Range langRowText = worksheet.Cells[27, 2] as Range;
+                                if (langRowCol.Value2 == null)
                                 {
-                                    ligTplLang.Value2 = "LangRow";
-                                    ligTplLangTxt.Value2 = "Lang Row for unit";
+                                    langRowCol.Value2 = "LangRow";
+                                    langRowText.Value2 = "Lang Row for unit";
                                 }
                             }
 
@@ -573,7 +573,7 @@ namespace ElveRel.Code.Excel_Layer
             /// Links in the target that point at the temporary source file are redirected to the
             /// target itself. Otherwise the deleted temp file would be left as an external link.
             /// </summary>
-            public void upddateLinkSourcesIfNeeded(Workbook sourceBook, Workbook targetBook)
+            public void UpdateLinkSourcesIfNeeded(Workbook sourceBook, Workbook targetBook)
             {
                 var linkSources = targetBook.LinkSources(XlLinkType.xlLinkTypeExcelLinks) as Array;
                 if (linkSources != null)
@@ -825,19 +825,19 @@ namespace ElveRel.Code.Excel_Layer
                         // Cells C6, C10 and C12 are read directly here, 4 rows higher without the
                         // address line, as GetSetting reads them.
                         int shift = SettingsHaveHttpHeader(sheet) ? 0 : 4;
-                        Range productCodeRange = sheet.Cells[6 - shift, 3] as Range;
+                        Range productCodeRange = sheet.Cells[(int)ExcelHelper.SettingKey.PalletCode - shift, (int)ExcelHelper.SettingKey.ColValue] as Range;
                         if (productCodeRange.Value2 != null)
                         {
                             productCodeColumn = productCodeRange.Value2.ToString();
                         }
 
-                        Range productBatchRange = sheet.Cells[10 - shift, 3] as Range;
+                        Range productBatchRange = sheet.Cells[10 - shift, (int)ExcelHelper.SettingKey.ColValue] as Range;
                         if (productBatchRange.Value2 != null)
                         {
                             productBatchRow = productBatchRange.Value2.ToString();
                         }
 
-                        Range productLoadUnitRange = sheet.Cells[12 - shift, 3] as Range;
+                        Range productLoadUnitRange = sheet.Cells[12 - shift, (int)ExcelHelper.SettingKey.ColValue] as Range;
                         if (productLoadUnitRange.Value2 != null)
                         {
                             productLoadUnitRow = productLoadUnitRange.Value2.ToString();
@@ -1033,7 +1033,7 @@ namespace ElveRel.Code.Excel_Layer
                         }
 
                         //update source link if needed
-                        upddateLinkSourcesIfNeeded(sourceBook, targetBook);
+                        UpdateLinkSourcesIfNeeded(sourceBook, targetBook);
 
                         if (worksheetPassword != "" || skip) {
                             targetWs.Protect(null);
@@ -1160,7 +1160,7 @@ namespace ElveRel.Code.Excel_Layer
                             // A firstDataRow that does not parse leaves data_row at 0. This
                             // matters only on the block path, which uses data_row directly; the
                             // no-ND path builds its address from the raw text.
-                            Int32.TryParse(settings.firstDataRow.ToString(), out data_row);
+                            Int32.TryParse(settings.firstDataRow, out data_row);
                             // Last filled pallet row in the target. target_adapted_last keeps the
                             // target range at least one row tall starting at firstDataRow, even
                             // when the target holds fewer pallets.
@@ -1258,8 +1258,8 @@ namespace ElveRel.Code.Excel_Layer
                                     // a block was copied.
                                     if (from_column <= to_column)
                                     {
-                                        Range sheetData = sourceWorksheet.get_Range(sourceWorksheet.Cells[(int)data_row, (int)from_column], sourceWorksheet.Cells[GetWorksheetLastUsedRowBinary(sourceWorksheet, 1, sourceWorksheet.UsedRange.Rows.Count, settings.palletColumn), (int)to_column]);
-                                        Range targetSheetData = targetWorksheet.get_Range(targetWorksheet.Cells[(int)data_row, (int)from_column], targetWorksheet.Cells[target_adapted_last, (int)to_column]);
+                                        Range sheetData = sourceWorksheet.get_Range(sourceWorksheet.Cells[data_row, from_column], sourceWorksheet.Cells[GetWorksheetLastUsedRowBinary(sourceWorksheet, 1, sourceWorksheet.UsedRange.Rows.Count, settings.palletColumn), to_column]);
+                                        Range targetSheetData = targetWorksheet.get_Range(targetWorksheet.Cells[data_row, from_column], targetWorksheet.Cells[target_adapted_last, to_column]);
 
                                         // Two-step paste. First the target's current formats are
                                         // pasted onto the source block, then the whole source
@@ -1334,7 +1334,7 @@ namespace ElveRel.Code.Excel_Layer
                     }
 
                     //update source link if needed
-                    upddateLinkSourcesIfNeeded(sourceBook, targetBook);
+                    UpdateLinkSourcesIfNeeded(sourceBook, targetBook);
 
                     if (worksheetPassword != "" || skip)
                     {
@@ -1641,10 +1641,10 @@ namespace ElveRel.Code.Excel_Layer
         protected T GetSetting<T>(Worksheet sheet, ExcelHelper.SettingKey key, bool? httpHeader = null)
         {
             int expectedRow = (int)key;
-            int expectedColumn = 3;
+            int expectedColumn = (int)ExcelHelper.SettingKey.ColValue;
             if (key == ExcelHelper.SettingKey.ColHideNotRelevantData)
             {
-                expectedRow = 37;
+                expectedRow = (int)ExcelHelper.SettingKey.RelevantColumnsRows;
                 expectedColumn = (int)key;
             }
 
@@ -1700,11 +1700,11 @@ namespace ElveRel.Code.Excel_Layer
         protected void SetSetting<T>(Worksheet sheet, ExcelHelper.SettingKey key, T value)
         {
             int expectedRow = (int)key;
-            int expectedColumn = 3;
+            int expectedColumn = (int)ExcelHelper.SettingKey.ColValue;
             if (key == ExcelHelper.SettingKey.ColHideNotRelevantData)
             {
-                expectedRow = 37;
-                expectedColumn = 4;
+                expectedRow = (int)ExcelHelper.SettingKey.RelevantColumnsRows;
+                expectedColumn = (int)key;
             }
 
             if (!SettingsHaveHttpHeader(sheet))
