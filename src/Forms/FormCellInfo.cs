@@ -123,12 +123,12 @@ namespace ElveRel.Forms {
                         var propertyName = dataGridView.Columns[buttonCell.ColumnIndex].DataPropertyName;
                         // The column's DataPropertyName must name a bool property on the row
                         // object, otherwise the cast or GetProperty lookup throws while painting.
-                        var isVisible =
+                        var isEnabled =
                             (bool) cellInfoRow.GetType().GetProperty(propertyName).GetValue(cellInfoRow, null);
                         // Invalidate only when a button's state actually flips, so the repaint it
                         // triggers does not set the flag again and loop.
-                        if (buttonCell.Enabled != isVisible) {
-                            buttonCell.Enabled = isVisible;
+                        if (buttonCell.Enabled != isEnabled) {
+                            buttonCell.Enabled = isEnabled;
                             invalid = true;
                         }
                     }

@@ -80,10 +80,10 @@ namespace ElveRel.Code.Excel_Layer
             public string start;
             public string end;
 
-            public CellsRange(string p1, string p2)
+            public CellsRange(string start, string end)
             {
-                start = p1;
-                end = p2;
+                this.start = start;
+                this.end = end;
             }
         }
 

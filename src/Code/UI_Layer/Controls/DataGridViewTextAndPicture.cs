@@ -46,10 +46,10 @@ namespace ElveRel.Code.UI_Layer.Controls
         /// </summary>
         public override object Clone()
         {
-            var additionColumn = base.Clone() as DataGridViewTextAndPictureColumn;
-            additionColumn.imageValue = this.imageValue;
-            additionColumn.imageSize = this.imageSize;
-            return additionColumn;
+            var clonedColumn = base.Clone() as DataGridViewTextAndPictureColumn;
+            clonedColumn.imageValue = this.imageValue;
+            clonedColumn.imageSize = this.imageSize;
+            return clonedColumn;
         }
     }
 
@@ -104,10 +104,10 @@ namespace ElveRel.Code.UI_Layer.Controls
         /// </summary>
         public override object Clone()
         {
-            var additionCell = base.Clone() as DataGridViewTextAndPictureCell;
-            additionCell.imageValue = imageValue;
-            additionCell.imageSize = imageSize;
-            return additionCell;
+            var clonedCell = base.Clone() as DataGridViewTextAndPictureCell;
+            clonedCell.imageValue = imageValue;
+            clonedCell.imageSize = imageSize;
+            return clonedCell;
         }
 
         const int rightSpan = 2;
@@ -124,15 +124,11 @@ namespace ElveRel.Code.UI_Layer.Controls
 
             if (Image != null)
             {
-                var h = cellBounds.Height;
-                var w = cellBounds.Width;
-
                 var btnBound = cellBounds;
-                var brderWidths = BorderWidths(advancedBorderStyle);
                 // Right-aligns the button, leaving rightSpan pixels free at the cell's right edge,
                 // and centers it vertically.
-                btnBound.X = btnBound.X + (w - (btnSize.Width + rightSpan));
-                btnBound.Y = btnBound.Y + (h - btnSize.Height) / 2;
+                btnBound.X = btnBound.X + (cellBounds.Width - (btnSize.Width + rightSpan));
+                btnBound.Y = btnBound.Y + (cellBounds.Height - btnSize.Height) / 2;
                 btnBound.Size = btnSize;
                 // Hover bounds are cell-relative, matching mouse event locations, unlike btnBound
                 // which is in grid coordinates. For an 80x24 cell: min (60,3), max (78,21).
@@ -176,12 +172,9 @@ namespace ElveRel.Code.UI_Layer.Controls
         #endregion
         private bool IsMouseOverImageBtn(Point location)
         {
-            var mx = imgBtnMinPos.X;
-            var MX = imgBtnMaxPos.X;
-
             // The right edge is trimmed by 2 more pixels, so with an 18px button at rightSpan 2 in
             // an 80-wide cell the hit zone spans X 60..76.
-            return (mx <= location.X && location.X <= MX - 2)
+            return (imgBtnMinPos.X <= location.X && location.X <= imgBtnMaxPos.X - 2)
                     &&
                    (imgBtnMinPos.Y <= location.Y && location.Y <= imgBtnMaxPos.Y);
         }
