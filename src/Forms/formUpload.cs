@@ -97,8 +97,8 @@ namespace ElveRel.Forms
         {
             try
             {
-                // При закрытии формы по событию BeforeCopyingValuesPastingHandler делать ничего
-                // не надо, чтобы не вызвался _jobWrapper.AbortUpload.
+                // Closing the form on the BeforeValuesCopying event has nothing to do, so that
+                // _jobWrapper.AbortUpload is not called.
                 if (_jobWrapper.IsBeforeValuesCopyingInvoked)
                 {
                     return;

@@ -409,7 +409,7 @@ namespace ElveRel.Code.Core_Layer
             {
                 Logger.CurrentLogger.WriteInformation("Uninitializing plug-in");
 
-                // Salvare eventuali dati di stato eventualmente modificati
+                // Saves any state data that may have changed
                 this._controller.OnUninitialize();
                 // After this, every callback that uses the controller throws and only logs the
                 // error.
