@@ -1044,9 +1044,9 @@ namespace ElveRel.Code.Excel_Layer
                             // RU column widths for A..K are carried over separately, because a
                             // value copy does not bring widths.
                             string[] columnsToCopy = { "A","B","C","D","E","F","G","H","I","J","K"};
-                            foreach (string i in columnsToCopy)
+                            foreach (string columnLetter in columnsToCopy)
                             {
-                                (targetWorksheet.Columns[i] as Range).ColumnWidth = (sourceWorksheet.Columns[i] as Range).ColumnWidth;
+                                (targetWorksheet.Columns[columnLetter] as Range).ColumnWidth = (sourceWorksheet.Columns[columnLetter] as Range).ColumnWidth;
                             }
                         }
 
@@ -1312,9 +1312,9 @@ namespace ElveRel.Code.Excel_Layer
                     if (sourceWorksheet.Name.ToUpper() == "RU")
                     {
                         string[] columnsToCopy = { "A", "B", "C", "D", "E", "F", "G", "H", "I", "J", "K" };
-                        foreach (string i in columnsToCopy)
+                        foreach (string columnLetter in columnsToCopy)
                         {
-                            (targetWorksheet.Columns[i] as Range).ColumnWidth = (sourceWorksheet.Columns[i] as Range).ColumnWidth;
+                            (targetWorksheet.Columns[columnLetter] as Range).ColumnWidth = (sourceWorksheet.Columns[columnLetter] as Range).ColumnWidth;
                         }
                     }
 
