@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using ElveRel.Code.Common_Layer;
 using ElveRel.Code.UI_Layer.Controls;
@@ -131,30 +130,21 @@ namespace ElveRel.Tests
             List<KeyValuePair<string, string>> units = Select("C5:D5");
             units[1] = new KeyValuePair<string, string>(units[1].Key, "changed in the sheet");
             CellInfoArgs args = new CellInfoArgs { Config = _server.Config(), Units = units };
-            SynchronizationContext before = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Dictionary<string, Color> colors = new Dictionary<string, Color>();
             int ticks = 0;
-            try
+            using (FormCellInfo form = new FormCellInfo(CurrentTaskType.CellInfo, args, _session.Jobs))
+            using (new DialogAnswers(f =>
             {
-                using (FormCellInfo form = new FormCellInfo(CurrentTaskType.CellInfo, args, _session.Jobs))
-                using (new DialogAnswers(f =>
-                {
-                    DataGridView grid = f.Controls.Find("dgvCellInfo", true).OfType<DataGridView>().FirstOrDefault();
-                    // The rows are marked while they paint, so the first tick only lets them paint.
-                    if (grid == null || grid.Rows.Count == 0 || ticks++ == 0)
-                        return null;
-                    foreach (DataGridViewRow row in grid.Rows)
-                        colors[(string)row.Cells[0].Value] = row.Cells.Cast<DataGridViewCell>().Single(c => c.OwningColumn.HeaderText == "Value").Style.BackColor;
-                    return DialogResult.OK;
-                }))
-                {
-                    form.ShowDialog();
-                }
-            }
-            finally
+                DataGridView grid = f.Controls.Find("dgvCellInfo", true).OfType<DataGridView>().FirstOrDefault();
+                // The rows are marked while they paint, so the first tick only lets them paint.
+                if (grid == null || grid.Rows.Count == 0 || ticks++ == 0)
+                    return null;
+                foreach (DataGridViewRow row in grid.Rows)
+                    colors[(string)row.Cells[0].Value] = row.Cells.Cast<DataGridViewCell>().Single(c => c.OwningColumn.HeaderText == "Value").Style.BackColor;
+                return DialogResult.OK;
+            }))
             {
-                SynchronizationContext.SetSynchronizationContext(before);
+                form.ShowDialog();
             }
 
             Assert.Equal(Color.Empty, colors[_code + "B1_1"]);

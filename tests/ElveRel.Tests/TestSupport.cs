@@ -206,10 +206,15 @@ namespace ElveRel.Tests
 
     /// <summary>
     /// Answers the modal dialogs that a ribbon task opens on the test's thread, as a user would:
-    /// a WinForms timer of that thread ticks inside their modal loops.
+    /// a WinForms timer of that thread ticks inside their modal loops. Meanwhile the job's events
+    /// are posted to this thread too, as the host's one UI thread gets them: Mono's own context
+    /// posts to a control of whichever thread made the first one, and xunit runs each test on a
+    /// pool thread that may not be that one, so its modal loops would never see them.
     /// </summary>
     public sealed class DialogAnswers : IDisposable
     {
+        private readonly SynchronizationContext _previousContext = SynchronizationContext.Current;
+        private readonly bool _previousAutoInstall = WindowsFormsSynchronizationContext.AutoInstall;
         private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 100 };
         private readonly HashSet<Form> _answered = new HashSet<Form>();
 
@@ -232,11 +237,36 @@ namespace ElveRel.Tests
                 }
             };
             _timer.Start();
+
+            // Without this, the next control made would put Mono's context back.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(new ThreadContext());
         }
 
         public void Dispose()
         {
             _timer.Dispose();
+            WindowsFormsSynchronizationContext.AutoInstall = _previousAutoInstall;
+            SynchronizationContext.SetSynchronizationContext(_previousContext);
+        }
+
+        /// <summary>
+        /// Posts to a control of the thread that made it. The control is never disposed, so an
+        /// event posted late does not throw on the job's thread.
+        /// </summary>
+        private sealed class ThreadContext : SynchronizationContext
+        {
+            private readonly Control _control = new Control();
+
+            public ThreadContext()
+            {
+                _control.CreateControl();
+            }
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                _control.BeginInvoke(callback, state);
+            }
         }
     }
 }
