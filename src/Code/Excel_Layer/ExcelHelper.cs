@@ -600,16 +600,7 @@ namespace ElveRel.Code.Excel_Layer
 
                     foreach (Worksheet worksheet in workbook.Sheets)
                     {
-                        Range formulas;
-                        try
-                        {
-                            //throws when no cells are found
-                            formulas = worksheet.UsedRange.SpecialCells(XlCellType.xlCellTypeFormulas, Type.Missing);
-                        }
-                        catch
-                        {
-                            formulas = null;
-                        }
+                        Range formulas = GetSpecialCells(worksheet, XlCellType.xlCellTypeFormulas);
 
                         if (formulas != null)
                         {
@@ -637,6 +628,22 @@ namespace ElveRel.Code.Excel_Layer
                 }
 
                 return null;
+            }
+
+            /// <summary>
+            /// The used cells of the given type, or null when the sheet has none: SpecialCells
+            /// throws then.
+            /// </summary>
+            private static Range GetSpecialCells(Worksheet worksheet, XlCellType type)
+            {
+                try
+                {
+                    return worksheet.UsedRange.SpecialCells(type, Type.Missing);
+                }
+                catch
+                {
+                    return null;
+                }
             }
         #endregion
 
@@ -1002,16 +1009,7 @@ namespace ElveRel.Code.Excel_Layer
 
                         // Only constants are read. SpecialCells throws when a sheet has none, and
                         // such a sheet has nothing to copy.
-                        Range constants;
-                        try
-                        {
-                            constants = sourceWorksheet.UsedRange.SpecialCells(XlCellType.xlCellTypeConstants, Type.Missing);
-                        }
-                        catch
-                        {
-                            constants = null;
-                        }
-
+                        Range constants = GetSpecialCells(sourceWorksheet, XlCellType.xlCellTypeConstants);
                         if (constants != null)
                         {
                             foreach (Range cell in constants)
